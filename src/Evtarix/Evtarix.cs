@@ -12,7 +12,7 @@ public class ApiError : Exception
 
 public static class Api
 {
-    public const string Base = "https://vpn-service.example";
+    public static readonly string Base = Environment.GetEnvironmentVariable("EVTARIX_API") ?? "https://vpn-service.example";
     /// <summary>
     /// One client is shared by every call. A 20-second timeout surfaces as ApiError with status 0.
     /// </summary>

@@ -383,7 +383,7 @@ public class MainForm : Form
                 !devices.Any(d => d?["id"]?.ToString() == _session.DeviceId))
             {
                 // Removed from another device — drop the tunnel and the stored config.
-                await Task.Run(() => Tunnel.Service.Remove(Store.ConfigFile, closePeers: true));
+                await Task.Run(() => Tunnel.Service.Remove(Store.ConfigFile, waitForStop: true));
                 Store.DeleteConfig();
                 // Clearing the id makes the next Connect register this machine again.
                 _session = _session with { DeviceId = null };
@@ -407,7 +407,7 @@ public class MainForm : Form
         {
             // Tearing the tunnel is quick but still worth showing, so nothing looks unclickable.
             SetBusy(true, "Disconnecting…");
-            try { await Task.Run(() => Tunnel.Service.Remove(Store.ConfigFile, closePeers: true)); }
+            try { await Task.Run(() => Tunnel.Service.Remove(Store.ConfigFile, waitForStop: true)); }
             catch (Exception e) { _homeMsg.Text = "Couldn't disconnect: " + e.Message; }
             finally { SetBusy(false); }
             return;

@@ -48,8 +48,10 @@ public abstract class Harness : IDisposable
 
     public void Dispose()
     {
-        foreach (var form in _forms) form.Dispose();
+        // The window's status timer is not among its components, so it outlives the window.
+        foreach (var form in _forms) { Get<System.Windows.Forms.Timer>(form, "_timer").Dispose(); form.Dispose(); }
         Tunnel.Service.Remove(Store.ConfigFile, waitForStop: true);
+        _running?.Stop();
     }
 
     protected MainForm Open()

@@ -129,9 +129,11 @@ public class TunnelTests : Harness
         File.WriteAllText(config, "[Interface]\nPrivateKey = a\n[Peer]\nPublicKey = b\nEndpoint = vpn.example:51820\n");
         using var service = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" /service \"{config}\"")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
-        Assert.Equal("tunnel: up, tunnelling to vpn.example:51820", service.StandardOutput.ReadLine());
+        var line = service.StandardOutput.ReadLineAsync();
+        Assert.True(line.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal("tunnel: up, tunnelling to vpn.example:51820", line.Result);
         Assert.False(service.HasExited);
-        Process.Start("kill", service.Id.ToString())!.WaitForExit();
+        Process.Start("kill", service.Id.ToString())!.WaitForExit(5000);
         Assert.True(service.WaitForExit(5000));
     }
 

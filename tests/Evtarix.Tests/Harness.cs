@@ -15,8 +15,8 @@ public abstract class Harness : IDisposable
 {
     private const string Prefix = "http://127.0.0.1:5917/";
     private static readonly string Root = Path.Combine(Path.GetTempPath(), "ralvolor-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
-    /// <summary>The program, where the tests run (the test assemblies themselves may be shadow copies).</summary>
-    protected static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalvoLor.exe");
+    private static readonly string Bin = Path.GetDirectoryName(typeof(Harness).Assembly.Location)!;
+    protected static readonly string Exe = Path.Combine(Bin, "RalvoLor.exe");
     private static Server? _running;
     protected readonly Server Service;
     private readonly List<Form> _forms = new();
@@ -41,7 +41,7 @@ public abstract class Harness : IDisposable
     protected static Server RestartService()
     {
         _running?.Stop();
-        _running = new Server(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.json"));
+        _running = new Server(Path.Combine(Bin, "accounts.json"));
         _running.Start(Prefix);
         return _running;
     }

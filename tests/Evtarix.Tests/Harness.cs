@@ -30,12 +30,17 @@ public abstract class Harness : IDisposable
         Environment.SetEnvironmentVariable("EVTARIX_API", Prefix);
     }
 
-    protected Harness()
+    protected Harness() => Service = Reset();
+
+    // Not inlined: Mono may set up Store's paths as soon as it compiles a method that uses Store,
+    // and they must come from the variables above.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static Server Reset()
     {
         Tunnel.Service.Remove(Store.ConfigFile, waitForStop: true);
         Store.DeleteConfig();
         Store.ClearSession();
-        Service = RestartService();
+        return RestartService();
     }
 
     protected static Server RestartService()

@@ -13,13 +13,13 @@ public class Field : Panel
         Box.UseSystemPasswordChar = isPassword;
         Box.Font = Theme.F(11f);
         Controls.Add(Box);
+        Theme.Round(this, 10);
     }
 
     protected override void OnResize(EventArgs e)
     {
         base.OnResize(e);
         Box.SetBounds(14, (Height - Box.Height) / 2, Width - 28, Box.Height);
-        Region = new Region(Theme.Rounded(ClientRectangle, 10));
     }
 }
 
@@ -34,12 +34,7 @@ public class PillButton : Button
         ForeColor = Theme.Bg;
         Font = Theme.F(11f, FontStyle.Bold);
         Cursor = Cursors.Hand;
-    }
-
-    protected override void OnResize(EventArgs e)
-    {
-        base.OnResize(e);
-        Region = new Region(Theme.Rounded(ClientRectangle, Height / 2));
+        Theme.Round(this);
     }
 }
 
@@ -52,24 +47,17 @@ public class Chip : Label
         ForeColor = Theme.Yellow;
         Font = Theme.F(9f, FontStyle.Bold);
         TextAlign = ContentAlignment.MiddleCenter;
-    }
-
-    protected override void OnResize(EventArgs e)
-    {
-        base.OnResize(e);
-        Region = new Region(Theme.Rounded(ClientRectangle, Height / 2));
+        Theme.Round(this);
     }
 }
 
 /// <summary>A rounded panel in the card colour.</summary>
 public class Card : Panel
 {
-    public Card() { BackColor = Theme.Card; }
-
-    protected override void OnResize(EventArgs e)
+    public Card()
     {
-        base.OnResize(e);
-        Region = new Region(Theme.Rounded(ClientRectangle, 14));
+        BackColor = Theme.Card;
+        Theme.Round(this, 14);
     }
 }
 

@@ -167,22 +167,27 @@ int StartServiceW(const handle *h, uint32_t argc, const uint16_t **argv)
     return pid > 0;
 }
 
-int QueryServiceStatus(const handle *h, service_status *status)
+/* Fills the status from the record; *pid is the service's process. */
+static int query(const handle *h, service_status *status, pid_t *pid)
 {
     char command[8192];
-    pid_t pid;
-    if (!read_record(h, command, sizeof command, &pid)) return 0;
+    if (!read_record(h, command, sizeof command, pid)) return 0;
     memset(status, 0, sizeof *status);
     status->type = 0x10;
-    status->state = alive(pid) ? RUNNING : STOPPED;
+    status->state = alive(*pid) ? RUNNING : STOPPED;
     return 1;
+}
+
+int QueryServiceStatus(const handle *h, service_status *status)
+{
+    pid_t pid;
+    return query(h, status, &pid);
 }
 
 int ControlService(const handle *h, uint32_t control, service_status *status)
 {
-    char command[8192];
     pid_t pid;
-    if (!QueryServiceStatus(h, status) || !read_record(h, command, sizeof command, &pid)) return 0;
+    if (!query(h, status, &pid)) return 0;
     if (status->state != RUNNING) return fail(SERVICE_NOT_ACTIVE);
     kill(pid, SIGTERM);
     status->state = STOP_PENDING;

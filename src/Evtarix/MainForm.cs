@@ -75,12 +75,12 @@ public class MainForm : Form
         _timer.Tick += (_, _) => UpdateStatus();
         _timer.Start();
 
-        // Refresh waits on the network, so it runs after the window is visible rather than in the
-        // constructor.
+        // RefreshAccount waits on the network, so it runs after the window is visible rather than
+        // in the constructor.
         Shown += async (_, _) =>
         {
             ShowScreen();
-            if (_session.Token != null) await Refresh();
+            if (_session.Token != null) await RefreshAccount();
         };
     }
 
@@ -370,7 +370,7 @@ public class MainForm : Form
     }
 
     /// <summary>Load the account and make sure this device still exists on it.</summary>
-    private async Task Refresh()
+    private async Task RefreshAccount()
     {
         if (_session.Token == null) return;
         try

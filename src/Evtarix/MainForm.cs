@@ -441,9 +441,8 @@ public class MainForm : Form
                 {
                     // At the device limit: show the devices and let one go.
                     var me = await Api.Me(_session.Token!);
-                    var msg = e.Message;
                     var devices = me["devices"] as JsonArray ?? [];
-                    using var pick = new ReplaceDeviceForm(msg, devices);
+                    using var pick = new ReplaceDeviceForm(e.Message, devices);
                     // Cancelling rethrows the original limit error, which is shown as the home
                     // message.
                     if (pick.ShowDialog(this) != DialogResult.OK || pick.ChosenId == null)

@@ -1,10 +1,12 @@
 using System.Diagnostics;
-using System.Reflection;
 
 namespace Evtarix.Tests;
 
 public class TunnelTests : Harness
 {
+    // The least that the tunnel service accepts as a config.
+    private const string TunnelConfig = "[Interface]\nPrivateKey = a\n[Peer]\nPublicKey = b\nEndpoint = vpn.example:51820\n";
+
     private MainForm Connect(string email = "trial@example.com")
     {
         Service.SetPaid(email);
@@ -126,7 +128,7 @@ public class TunnelTests : Harness
         Assert.True(missing.Wait(TimeSpan.FromSeconds(5)));
 
         var config = Path.Combine(Path.GetTempPath(), "ralvolor-service-test.conf");
-        File.WriteAllText(config, "[Interface]\nPrivateKey = a\n[Peer]\nPublicKey = b\nEndpoint = vpn.example:51820\n");
+        File.WriteAllText(config, TunnelConfig);
         using var service = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" /service \"{config}\"")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         var line = service.StandardOutput.ReadLineAsync();
@@ -141,7 +143,7 @@ public class TunnelTests : Harness
     public void AddReplacesARunningServiceAndRemoveOfAMissingOneSucceeds()
     {
         var config = Path.Combine(Path.GetTempPath(), "ralvolor-add-test.conf");
-        File.WriteAllText(config, "[Interface]\nPrivateKey = a\n[Peer]\nPublicKey = b\nEndpoint = vpn.example:51820\n");
+        File.WriteAllText(config, TunnelConfig);
         var record = Path.Combine(Environment.GetEnvironmentVariable("RALVOLOR_SCM_DIR")!, Tunnel.Service.ServiceName(config));
         try
         {
